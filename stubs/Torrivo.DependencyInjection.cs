@@ -37,7 +37,7 @@ public static class ServiceCollectionScanExtensions
     /// </summary>
     public static void AddAllAsScoped(this IServiceCollection services, Type openGenericInterface)
     {
-        foreach (var type in TorrivoContainer.RecordedTypes().Where(type => type.IsClass && !type.IsAbstract && !type.IsGenericType))
+        foreach (var type in TorrivoContainer.ConcreteRecordedTypes().Where(type => !type.IsGenericType))
             foreach (var closedInterface in type.GetInterfaces()
                          .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == openGenericInterface))
                 services.AddScoped(closedInterface, type);
@@ -60,14 +60,14 @@ public static class TorrivoContainer
         foreach (var registryType in ConcreteTypesOf(typeof(IServiceRegistry)))
             ((IServiceRegistry)Activator.CreateInstance(registryType)!).ConfigureContainer(services, configuration);
 
+        var injectSelector = new DelegatePropertySelector((property, _) => property.IsDefined(typeof(InjectAttribute), true));
         var builder = new ContainerBuilder();
         builder.ComponentRegistryBuilder.Registered += (_, registered) =>
             registered.ComponentRegistration.PipelineBuilding += (_, pipeline) =>
                 pipeline.Use(PipelinePhase.Activation, MiddlewareInsertionMode.EndOfPhase, (context, next) =>
                 {
                     next(context);
-                    context.InjectProperties(context.Instance!, new DelegatePropertySelector(
-                        (property, _) => property.IsDefined(typeof(InjectAttribute), true)));
+                    context.InjectProperties(context.Instance!, injectSelector);
                 });
         builder.Populate(services);
         builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource().WithRegistrationsAs(registration =>
@@ -85,8 +85,8 @@ public static class TorrivoContainer
         return serviceProvider;
     }
 
-    internal static IEnumerable<Type> RecordedTypes() => AssemblyProvider.Assemblies.SelectMany(assembly => assembly.GetTypes());
+    internal static IEnumerable<Type> ConcreteRecordedTypes() => AssemblyProvider.Assemblies
+        .SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsClass && !type.IsAbstract);
 
-    private static IEnumerable<Type> ConcreteTypesOf(Type type) =>
-        RecordedTypes().Where(candidate => candidate.IsClass && !candidate.IsAbstract && candidate.IsAssignableTo(type));
+    private static IEnumerable<Type> ConcreteTypesOf(Type type) => ConcreteRecordedTypes().Where(candidate => candidate.IsAssignableTo(type));
 }
