@@ -27,16 +27,17 @@ public class ListMappingApplierDefault<TMapToList>
 
         var toType = typeof(TMapToList);
 
-        // Both sides must be list instances with generic arguments; the first generic argument is
-        // taken as the element type. Example: List<A> to List<B> maps each A into a B.
-        if (!(from is IList fromList) || !(to is IList toList) || !fromType.GenericTypeArguments.Any() || !toType.GenericTypeArguments.Any())
+        // Both sides must be lists with generic arguments, and a null target list is created below;
+        // the first generic argument is taken as the element type. Example: List<A> to List<B> maps
+        // each A into a B.
+        if (!(from is IList fromList) || !(to is IList or null) || !fromType.GenericTypeArguments.Any() || !toType.GenericTypeArguments.Any())
             throw new Exception($"Cannot apply default list mapping for types '{fromType}' and '{toType}'");
         
         var fromGenericListType = fromType.GenericTypeArguments[0];
         var toGenericListType = toType.GenericTypeArguments[0];
 
-        toList = toList ?? (IList)Activator.CreateInstance(fromType)!;
-        fromList = fromList ?? (IList)Activator.CreateInstance(toType)!;
+        var toList = to as IList ?? (IList)Activator.CreateInstance(toType)!;
+        fromList = fromList ?? (IList)Activator.CreateInstance(fromType)!;
         
         // The target list is emptied and refilled, so items that were in the list before mapping
         // are not kept.

@@ -266,10 +266,12 @@ public partial class MappingApplier<TMapFrom, TMapTo>: IMappingApplier<TMapFrom,
     
     /// <summary>
     /// Each source property is tried against every public read/write target property. One source
-    /// property can feed several targets when more than one convention matches.
+    /// property can feed several targets when more than one convention matches. A struct target is
+    /// boxed once, so that every property is set on the copy that is returned.
     /// </summary>
     private async Task<TMapTo> ApplyPropertyMapping(TMapFrom from, TMapTo to)
     {
+        object boxedTo = to!;
         var properties = MapFromType.GetProperties();
 
         var toProperties = typeof(TMapTo).GetProperties()
@@ -290,14 +292,14 @@ public partial class MappingApplier<TMapFrom, TMapTo>: IMappingApplier<TMapFrom,
                     // The current target value is passed in so that nested objects and lists are
                     // updated in place rather than rebuilt. The property name becomes the path of
                     // the child context.
-                    var toValue = await _torrivoMapper.Map(fromProperty.GetValue(from), toProperty.GetValue(to), fromProperty.PropertyType,
+                    var toValue = await _torrivoMapper.Map(fromProperty.GetValue(from), toProperty.GetValue(boxedTo), fromProperty.PropertyType,
                         toProperty.PropertyType, toProperty.Name);
-                    toProperty.SetValue(to, toValue);
+                    toProperty.SetValue(boxedTo, toValue);
                 }
             }
         }
 
-        return to;
+        return (TMapTo)boxedTo;
     }
 }
 

@@ -38,6 +38,7 @@ public class MappingTests
         Assert.Equal(("Ada", 36, "London"), (dto.Name, dto.Age, dto.Home!.City));
         Assert.Equal("Paris", Assert.Single(dto.Addresses!).City);
         Assert.Null(await mapper.Map<Person, PersonDto>(null!));
+        Assert.Equal("Oslo", (await mapper.Map<Address, AddressValue>(new Address { City = "Oslo" })).City);
     }
 
     [Fact]
@@ -66,12 +67,15 @@ public class MappingTests
     [Fact]
     public async Task Map_Lists_MapsEachElementIntoTheEmptiedTargetList()
     {
-        var mapper = Mapper();
+        var provider = TorrivoContainer.Build();
+        var mapper = Mapper(provider);
         var target = new List<AddressDto> { new() { City = "stale" } };
 
         Assert.Same(target, await mapper.Map(new List<Address> { new() { City = "Rome" } }, target));
         Assert.Equal("Rome", Assert.Single(target).City);
         Assert.Null(await mapper.Map<List<Address>, List<AddressDto>>(null!));
+        var created = await provider.GetRequiredService<IMappingApplier<List<Address>, List<AddressDto>>>().ApplyMapping(new() { new() { City = "Oslo" } });
+        Assert.Equal("Oslo", Assert.Single(created!).City);
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using Torrivo.DependencyInjection;
 
 public class Address { public string City { get; set; } = ""; }
 public class AddressDto { public string City { get; set; } = ""; }
+public struct AddressValue { public string City { get; set; } }
 
 public class Person
 {
