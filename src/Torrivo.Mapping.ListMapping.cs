@@ -21,8 +21,7 @@ public class ListMappingApplierDefault<TMapToList>
     {
         if (from == null)
         {
-            to = default(TMapToList);
-            return to;
+            return default;
         }
 
         var toType = typeof(TMapToList);

@@ -34,7 +34,7 @@ public class TorrivoMapper
     /// </summary>
     public Task<object> Map(object from, object? to, Type fromType, Type toType, string contextPath = "")
     {
-        var mapperInterfaceType = typeof(ITorrivoMapper<,>).MakeGenericType(new [] { fromType, toType });
+        var mapperInterfaceType = typeof(ITorrivoMapper<,>).MakeGenericType(fromType, toType);
         // The cast works because ITorrivoMapper<,> extends ITorrivoMapper; the object-typed Map
         // then casts back to the generic types.
         var mapper = (ITorrivoMapper)_serviceProvider.GetRequiredService(mapperInterfaceType);
@@ -230,7 +230,7 @@ public partial class MappingApplier<TMapFrom, TMapTo>: IMappingApplier<TMapFrom,
         {
             mapTo = default;
         }
-        else if (from is TMapTo typedFrom)
+        else if (from is TMapTo)
         {
             mapTo = await MapObjectsOfSameType(from, to);
         }
@@ -370,11 +370,9 @@ public class MappingContext
 
     public Context? GetContext()
     {
-        AsyncLocal<object>? context;
-        
         // Returns null before the first push and at the top level once the outermost context has
         // been popped.
-        return state.TryGetValue(ContextKey, out context) ? (Context)context.Value! : null;
+        return state.TryGetValue(ContextKey, out var context) ? (Context)context.Value! : null;
     }
 
     private void SetMapperContext(Context context)
