@@ -275,7 +275,7 @@ public partial class MappingApplier<TMapFrom, TMapTo>: IMappingApplier<TMapFrom,
         var properties = MapFromType.GetProperties();
 
         var toProperties = typeof(TMapTo).GetProperties()
-                                              .Where(ct => ct.GetMethod?.IsPublic == true && ct.SetMethod?.IsPublic == true)
+                                              .Where(toProperty => toProperty.GetMethod?.IsPublic == true && toProperty.SetMethod?.IsPublic == true)
                                               .ToList();
         
         foreach (var fromProperty in properties)
@@ -424,14 +424,14 @@ public class MappingContext
     {
         PushContext(mapFromObj, mapFromObjType, mapToObjType, pathOnParent);
 
-        return new DisposeableHelper(() => PopContext());
+        return new DisposableHelper(() => PopContext());
     }
 
-    private class DisposeableHelper : IDisposable
+    private class DisposableHelper : IDisposable
     {
         private readonly Action _onDispose;
 
-        public DisposeableHelper(Action onDispose)
+        public DisposableHelper(Action onDispose)
         {
             _onDispose = onDispose;
         }
