@@ -112,8 +112,8 @@ public class TorrivoMapper<TMapFrom, TMapTo>: ITorrivoMapper<TMapFrom, TMapTo>
     }
 
     /// <summary>
-    /// A null argument stays null after these lines; the casts then turn it into the default of a
-    /// reference or nullable type, and throw for a non-nullable value type.
+    /// A null argument becomes the default of its type: null for a reference or nullable type, the
+    /// default value for a non-nullable value type, so the casts below do not throw.
     /// </summary>
     async Task<object> ITorrivoMapper.Map(object? from, object? to, string contextPath)
     {
